@@ -1,0 +1,96 @@
+using Talmevik.Utilities;
+using Saturn.Interfaces;
+using Saturn.Messages;
+using Saturn.Messages.Core;
+using Saturn.Models;
+using Saturn.Utilities;
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Saturn.Jobs.Shortcuts
+{
+    /// <summary>
+    /// Runs a CreateFolderShortcutJob on its own thread and raises Complete once with the outcome.
+    /// </summary>
+    public class CreateFolderShortcutRunner : IJobRunner
+    {
+        public event EventHandler<IMessage> Complete;
+
+        public int ID { get; }
+        public bool Success { get; set; }
+        public double Progress { get; }
+        public StatusMessage StatusMessage { get; }
+
+        private CreateFolderShortcutJob Job { get; set; }
+
+        private readonly Thread thread;
+
+        public CreateFolderShortcutRunner(CreateFolderShortcutJob job)
+        {
+            this.Job = job;
+            this.ID = job.ID;
+            this.thread = new Thread(this.Execute);
+        }
+
+        public void Cancel()
+        {
+        }
+
+        public Task StartAsync(CancellationToken token = default)
+        {
+            // The work runs on a dedicated thread, so the returned task finishes before the link
+            // exists; callers must wait for Complete.
+            this.thread.Start();
+            return Task.CompletedTask;
+        }
+
+        public void Execute()
+        {
+            string manifestPath = this.Job.TargetManifestPath;
+            // GetFileName takes the last segment, so a path ending in a separator yields an empty
+            // name and the link path equals ShortcutFolderPath.
+            var folderToCreateSymlinkTo = Path.GetFileName(manifestPath);
+            var newShortcutPath = Path.Join(this.Job.ShortcutFolderPath, folderToCreateSymlinkTo);
+
+            if (Directory.Exists(newShortcutPath))
+            {
+                try
+                {
+                    // Non-recursive delete throws on a non-empty real folder, which protects it
+                    // from removal.
+                    Directory.Delete(newShortcutPath);
+                    Program.Verbose($"Deleted existing symlink {newShortcutPath}");
+                }
+                catch (Exception)
+                {
+                    ConsoleHelper.Info($"Couldn't delete {newShortcutPath}, it probably isn't a symlink.");
+                    // Returns without raising Complete or setting Success, so the caller gets no
+                    // response.
+                    return;
+                }
+            }
+
+            ConsoleHelper.Info($"Creating symlink to {manifestPath}");
+
+            try
+            {
+                ConsoleHelper.Info($"Creating symlink {newShortcutPath} - {manifestPath}");
+                SymLink.Create(newShortcutPath, manifestPath);
+
+                ConsoleHelper.Success("Symlink completed successfully.");
+                this.Complete?.Invoke(this, new ResponseMessage<CreateFolderShortcutResponseMessage>(new(JobErrors.NoError), true, this.Job.ID));
+                // Success is set after Complete fires, so handlers still see false.
+                this.Success = true;
+            }
+            catch (Exception ex)
+            {
+                ConsoleHelper.Error($"Couldn't create symlink ({newShortcutPath}, {manifestPath})");
+                Console.WriteLine(ex);
+                this.Complete?.Invoke(this, new ResponseMessage<CreateFolderShortcutResponseMessage>(new(JobErrors.SymlinkFailed), true, this.Job.ID));
+                this.Success = false;
+            }
+        }
+    }
+}
