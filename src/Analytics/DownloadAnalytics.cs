@@ -2,7 +2,7 @@ using System;
 using System.Net;
 using System.Threading.Tasks;
 using Talmevik.Utilities;
-using Saturn.DownloadManager;
+using Saturn.Downloader;
 
 namespace Saturn.Analytics
 {

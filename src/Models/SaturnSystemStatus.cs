@@ -2,7 +2,6 @@ using Newtonsoft.Json.Linq;
 using Talmevik.Utilities;
 using Saturn.Downloader;
 using Saturn.Jobs.Install;
-using Saturn.Jobs.Migrate;
 using Saturn.Jobs.Uninstall;
 using Saturn.Messages.Core;
 using System.Collections.Concurrent;
@@ -43,6 +42,7 @@ namespace Saturn.Models
     {
         Simulator,
         Library,
-        Custom
+        Custom,
+        Legacy
     }
 }

@@ -32,3 +32,11 @@ namespace Saturn.Models
         Complete
     }
 }
+
+namespace Saturn.Models
+{
+    public class StatusMessage
+    {
+        public Status Status { get; set; }
+    }
+}
