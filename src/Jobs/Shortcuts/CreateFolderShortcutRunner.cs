@@ -66,8 +66,7 @@ namespace Saturn.Jobs.Shortcuts
                 catch (Exception)
                 {
                     ConsoleHelper.Info($"Couldn't delete {newShortcutPath}, it probably isn't a symlink.");
-                    // Returns without raising Complete or setting Success, so the caller gets no
-                    // response.
+                    this.Complete?.Invoke(this, new ResponseMessage<CreateFolderShortcutResponseMessage>(new(JobErrors.SymlinkFailed), true, this.Job.ID));
                     return;
                 }
             }

@@ -6,8 +6,8 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Buildr.Proto.Protocols;
-using Orbx.Utilities;
-using Orbx.Utilities.Models.Configuration;
+using Talmevik.Utilities;
+using Talmevik.Utilities.Models.Configuration;
 using Saturn.Interfaces;
 using Saturn.Utilities.Configuration.AddonXml;
 using Saturn.Utilities.Configuration.ObjectFlow;
@@ -90,9 +90,9 @@ public class UninstallJobRunner : IJobRunner
         }
         else if (Job.InstallType == InstallType.Legacy)
         {
-            // LegacyUninstall is async void and is not awaited, so its file work can still be
-            // running while ObjectFlow is rebuilt, post actions run and Complete is raised.
-            LegacyUninstall();
+            // Waited for, so its file work is done before ObjectFlow is rebuilt, post actions run
+            // and Complete is raised.
+            LegacyUninstall().Wait();
         }
         else if (Job.InstallType == InstallType.Custom)
         {
@@ -465,10 +465,9 @@ public class UninstallJobRunner : IJobRunner
     }
 
     /// <summary>
-    /// async void: the caller cannot await this method and does not see its exceptions. An unknown
-    /// platform slug does nothing.
+    /// An unknown platform slug does nothing.
     /// </summary>
-    private async void LegacyUninstall()
+    private async Task LegacyUninstall()
     {
         Console.WriteLine("Executing Uninstall Job - Legacy");
         switch (Job.PlatformSlug)

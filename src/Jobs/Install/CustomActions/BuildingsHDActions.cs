@@ -57,7 +57,7 @@ internal class BuildingsHDActions : IInstallAction
             {
                 // Only the immediate parent folder name is kept, so sources are expected exactly
                 // one level below Scenery\Global; deeper nesting is flattened.
-                var parent = Path.GetDirectoryName(scenery).Split('\\').Last();
+                var parent = Path.GetDirectoryName(scenery).Split('\\', '/').Last();
                 var filename = Path.GetFileName(scenery);
                 var sceneryFinalSrc = Path.Combine(sceneryDirectory, parent, filename);
 
@@ -76,7 +76,7 @@ internal class BuildingsHDActions : IInstallAction
 
         foreach (var scenery in sceneryKeyTextureFiles)
         { 
-            var parent = Path.GetDirectoryName(scenery).Split('\\').Last();
+            var parent = Path.GetDirectoryName(scenery).Split('\\', '/').Last();
             var filename = Path.GetFileName(scenery);
             // The <parent> folder under Scenery\Global must already exist or the copy throws.
             File.Copy(scenery, Path.Combine(sceneryDirectory, parent, filename), true);
@@ -105,8 +105,8 @@ internal class BuildingsHDActions : IInstallAction
         foreach (var filepath in files)
         {
             // Replace strips the backup root by plain string match, so paths must share exact
-            // casing and separators.
-            var subpath = filepath.Replace(backupPath, "").TrimStart('\\');
+            // casing.
+            var subpath = filepath.Replace(backupPath, "").TrimStart('\\', '/');
             var targetPath = Path.Combine(target, subpath);
             File.Copy(filepath, targetPath, overwrite: true);
         }
