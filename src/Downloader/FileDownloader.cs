@@ -1,5 +1,7 @@
 using System.Diagnostics;
+using System.Net;
 using System.Net.Http.Headers;
+using Saturn.Analytics;
 using Saturn.Downloader.Models;
 using Saturn.Interfaces;
 using Saturn.Utilities;
@@ -94,6 +96,7 @@ namespace Saturn.Downloader
             {
                 try
                 {
+                    HttpStatusCode status;
                     fileDownloadTime.Start();
                     // This is read again on every retry, so each attempt resumes from whatever the
                     // previous attempt wrote.
@@ -107,7 +110,7 @@ namespace Saturn.Downloader
                         return true;
                     }
 
-                    pauseToken.WaitWhilePausedAsync(cancelToken);
+                    await pauseToken.WaitWhilePausedAsync(cancelToken);
                     // An open-ended range asks for everything from startRange onward. Because this
                     // sits on the shared default headers, it is replaced on each attempt.
                     client.DefaultRequestHeaders.Range = new RangeHeaderValue(startRange, null);
@@ -120,6 +123,7 @@ namespace Saturn.Downloader
                     )
                     {
                         response.EnsureSuccessStatusCode();
+                        status = response.StatusCode;
 
                         using (Stream stream = await response.Content.ReadAsStreamAsync())
                         using (
@@ -151,6 +155,8 @@ namespace Saturn.Downloader
                         }
                     }
                     FinalizeDownload();
+                    await new DownloadAnalytics().SendSuccessAnalytics(uri, status, analyticsTotalSize,
+                        fileDownloadTime.Elapsed.TotalSeconds, fresh: startRange == 0);
                     return true;
                 }
                 // Thrown if there is a connection error.
@@ -176,6 +182,8 @@ namespace Saturn.Downloader
                     // Setting this state stops speed sampling, so the reported speed drops to 0
                     // while retrying.
                     statsGenerator.SetState(DownloadState.TransientError);
+                    if (ex is HttpRequestException { StatusCode: { } errorStatus })
+                        await new DownloadAnalytics().SendFailureAnalytics(uri, errorStatus);
                     Console.WriteLine("Connection interrupted... Retrying.");
                     await Task.Delay(1000);
                 }

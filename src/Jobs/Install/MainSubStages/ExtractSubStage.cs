@@ -59,7 +59,7 @@ public class ExtractSubStage : ISubStage, IDisposable
             while ((job.InboundChunks.Count(q => q.IsDownload && q.State == ChunkStage.Download) > 0)
                    || (job.InboundChunks.Count(q => q.State == ChunkStage.Extract) > 0))
             {
-                job.PauseToken.WaitWhilePausedAsync(job.CancelToken);
+                await job.PauseToken.WaitWhilePausedAsync(job.CancelToken);
                 // This is a lazy query that is re-evaluated on every enumeration. A chunk drops
                 // out once DoExtract sets it to Convert.
                 var pendingExtracts = job.InboundChunks.Where(q => q.State == ChunkStage.Extract);
@@ -71,11 +71,12 @@ public class ExtractSubStage : ISubStage, IDisposable
 
                 foreach (var inboundChunk in pendingExtracts)
                 {
-                    job.PauseToken.WaitWhilePausedAsync(job.CancelToken);
+                    await job.PauseToken.WaitWhilePausedAsync(job.CancelToken);
                     // Chunks already recorded in the extraction cache are not extracted again.
                     if (ExtractionCache.Contains(inboundChunk))
                     {
                         Console.WriteLine("Skipping extraction of " + inboundChunk.LocalPath);
+                        inboundChunk.State = ChunkStage.Convert;
                         continue;
                     }
 
@@ -233,7 +234,7 @@ public class ExtractSubStage : ISubStage, IDisposable
 
         foreach (var relativePath in chunkFileForEntry.RelativePath)
         {
-            job.PauseToken.WaitWhilePausedAsync(job.CancelToken);
+            await job.PauseToken.WaitWhilePausedAsync(job.CancelToken);
 
             // An empty TargetPath means the current working directory.
             var targetRoot = Path.GetFullPath(string.IsNullOrEmpty(job.TargetPath) ? "." : job.TargetPath);
