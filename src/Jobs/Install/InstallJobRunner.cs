@@ -118,10 +118,29 @@ public class InstallJobRunner : IJobRunner
     /// </summary>
     public void RunActions(InstallStage stage)
     {
-        var customInstallActions = ProductSelectorHelper.GetAllInstallActions().FilterBySlug(Job.Product.Slug).FilterByInstallStage(stage).Instantiate();
-        customInstallActions.AddRange(ProductSelectorHelper.GetAllInstallActions().FilterBySimulatorSlug(Job.Simulator.Abbreviation).FilterByInstallStage(stage).Instantiate());
-        customInstallActions.AddRange(ProductSelectorHelper.GetAllInstallActions().FilterByPlatformSlug(Job.Simulator.Base).FilterByInstallStage(stage).Instantiate());
-        customInstallActions.AddRange(ProductSelectorHelper.GetAllInstallActions().FilterByName(Job.Product.CustomActions).FilterByInstallStage(stage).Instantiate());
+        var customInstallActions = ProductSelectorHelper
+            .GetAllInstallActions()
+            .FilterBySlug(Job.Product.Slug)
+            .FilterByInstallStage(stage)
+            .Instantiate();
+
+        customInstallActions.AddRange(ProductSelectorHelper
+            .GetAllInstallActions()
+            .FilterBySimulatorSlug(Job.Simulator.Abbreviation)
+            .FilterByInstallStage(stage)
+            .Instantiate());
+
+        customInstallActions.AddRange(ProductSelectorHelper
+            .GetAllInstallActions()
+            .FilterByPlatformSlug(Job.Simulator.Base)
+            .FilterByInstallStage(stage)
+            .Instantiate());
+
+        customInstallActions.AddRange(ProductSelectorHelper
+            .GetAllInstallActions()
+            .FilterByName(Job.Product.CustomActions)
+            .FilterByInstallStage(stage)
+            .Instantiate());
 
         foreach (var action in customInstallActions)
         {
