@@ -45,7 +45,7 @@ public class CustomActionTests
     public void UninstallRemovesOnlyTheDriverFromExeXml()
     {
         using var dir = new TempDir();
-        dir.Write("cfg/exe.xml", $"<SimBase.Document Type=\"SimConnect\" version=\"1,0\">{OtherAddon}" +
+        dir.Write("cfg/exe.xml", $"<?xml version=\"1.0\" encoding=\"Windows-1252\"?><SimBase.Document Type=\"SimConnect\" version=\"1,0\">{OtherAddon}" +
             "<Launch.Addon><Name>Aerosoft VDGS Driver</Name><Disabled>False</Disabled><Path>d.exe</Path></Launch.Addon></SimBase.Document>");
 
         Uninstall(dir, "aerosoft-vdgs-driver");

@@ -228,6 +228,7 @@ public class AerosoftExeXmlActions : IInstallAction
             return;
         }
         
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         var doc = new XmlDocument();
         // Unlike install, a missing or malformed exe.xml throws here instead of being handled.
         doc.Load(localappdataPath);
