@@ -118,12 +118,17 @@ namespace Saturn.Downloader
                     using (
                         var response = await client.GetAsync(
                             uri,
-                            HttpCompletionOption.ResponseHeadersRead
+                            HttpCompletionOption.ResponseHeadersRead,
+                            cancelToken
                         )
                     )
                     {
                         response.EnsureSuccessStatusCode();
                         status = response.StatusCode;
+                        // A server that ignores the range sends the whole body, which is then
+                        // written from the start instead of after the bytes already on disk.
+                        if (status != HttpStatusCode.PartialContent)
+                            startRange = 0;
 
                         using (Stream stream = await response.Content.ReadAsStreamAsync())
                         using (
@@ -159,9 +164,10 @@ namespace Saturn.Downloader
                         fileDownloadTime.Elapsed.TotalSeconds, fresh: startRange == 0);
                     return true;
                 }
-                // Thrown if there is a connection error.
+                // Thrown when the download is cancelled.
                 catch (TaskCanceledException)
                 {
+                    statsUpdateTimer.Dispose();
                     // Deletion is tried up to five times because the file may still be locked for
                     // a moment. If every attempt fails, the files are left in place.
                     int attempts = 5;
@@ -189,6 +195,7 @@ namespace Saturn.Downloader
                 }
             }
 
+            statsUpdateTimer.Dispose();
             return false;
         }
 
@@ -206,7 +213,8 @@ namespace Saturn.Downloader
         private void FinalizeDownload()
         {
             statsGenerator.SetState(DownloadState.Completed);
-            // The timer is stopped here, so no statistics are reported after completion.
+            // The timer is stopped here, and the Completed snapshot is reported once the file is
+            // moved, so no statistics follow it.
             statsUpdateTimer.Dispose();
 
             // File.Move will not overwrite an existing file, so any old file at the final path is
@@ -214,8 +222,8 @@ namespace Saturn.Downloader
             if (File.Exists(finalPath))
                 File.Delete(finalPath);
 
-            // Up to ten move attempts are made. If all of them fail, the temp file stays where it
-            // is and no error is raised.
+            // Up to ten move attempts are made, 100 ms apart. If all of them fail, the temp file
+            // stays where it is and the last error is thrown, so Download does not report success.
             int attempts = 10;
             while (attempts-- > 0)
             {
@@ -223,12 +231,14 @@ namespace Saturn.Downloader
                 {
                     File.Move(path, finalPath);
                 }
-                catch
+                catch when (attempts > 0)
                 {
+                    Thread.Sleep(100);
                     continue;
                 }
                 break;
             }
+            comprehensiveProgress?.Report(statsGenerator.GetLatestStats());
             Console.WriteLine($"Download finalized {uri}");
         }
     }

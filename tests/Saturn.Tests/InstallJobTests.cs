@@ -1,5 +1,8 @@
+using System.Net;
+using System.Net.Sockets;
 using Buildr.Proto.Protocols;
 using Saturn.Downloader;
+using Saturn.Downloader.Models;
 using Saturn.Jobs.Install;
 using Saturn.Messages.Core;
 using Saturn.Models;
@@ -91,19 +94,61 @@ public class InstallJobTests
     }
 
     [Fact]
-    public async Task ADownloadResumesFromAnExistingTempFile()
+    public void AChunkThatFailsToExtractIsNotCachedAndTheNextRunExtractsIt()
     {
         using var dir = new TempDir();
-        using var server = new ChunkServer();
+        var local = new InboundChunk { LocalPath = dir.Path("c.zip"), State = ChunkStage.Extract, RelevantFiles = [File("h1", "a.txt")] };
+        System.IO.File.WriteAllText(local.LocalPath, "not a zip");
+        Assert.False(TestSupport.Run<InstallResponseMessage>(new InstallJobRunner(Job(dir, local))).Status);
+
+        System.IO.File.WriteAllBytes(local.LocalPath, TestSupport.Zip(("h1", "data")));
+        local.State = ChunkStage.Extract;
+        Assert.True(TestSupport.Run<InstallResponseMessage>(new InstallJobRunner(Job(dir, local))).Status);
+
+        Assert.Equal("data", System.IO.File.ReadAllText(dir.Path("target/a.txt")));
+    }
+
+    [Theory]
+    [InlineData(false, "xyzwEFGHIJ")]
+    [InlineData(true, "ABCDEFGHIJ")]
+    public async Task ADownloadResumesFromAnExistingTempFileOrStartsOverWhereTheServerIgnoresTheRange(bool ignoresRange, string expected)
+    {
+        using var dir = new TempDir();
+        using var server = new ChunkServer { IgnoresRange = ignoresRange };
         var url = server.Add("c.zip", "ABCDEFGHIJ"u8.ToArray());
         var path = dir.Path("c.zip");
         System.IO.File.WriteAllText(path + ".c4.temp", "xyzw");
 
         Assert.True(await new FileDownloader(new Uri(url), path, CancellationToken.None, default, null).Download());
 
-        Assert.Equal("xyzwEFGHIJ", System.IO.File.ReadAllText(path));
+        Assert.Equal(expected, System.IO.File.ReadAllText(path));
         Assert.Equal("bytes=4-", Assert.Single(server.Ranges));
         Assert.False(System.IO.File.Exists(path + ".c4.temp"));
+    }
+
+    [Fact]
+    public async Task CancelEndsADownloadWaitingForHeadersAndStopsItsReports()
+    {
+        using var dir = new TempDir();
+        var stalled = new TcpListener(IPAddress.Loopback, 0);
+        stalled.Start();
+        var url = $"http://127.0.0.1:{((IPEndPoint)stalled.LocalEndpoint).Port}/c.zip";
+        var reports = 0;
+        using var cancel = new CancellationTokenSource(1000);
+        try
+        {
+            var progress = new Progress<Statistics>(_ => Interlocked.Increment(ref reports));
+            Assert.False(await new FileDownloader(new Uri(url), dir.Path("c.zip"), cancel.Token, default, progress).Download().WaitAsync(TimeSpan.FromSeconds(10)));
+
+            await Task.Delay(500);
+            var afterCancel = reports;
+            await Task.Delay(2000);
+            Assert.Equal(afterCancel, reports);
+        }
+        finally
+        {
+            stalled.Stop();
+        }
     }
 
     [Fact]

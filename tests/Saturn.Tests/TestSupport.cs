@@ -84,6 +84,7 @@ internal sealed class ChunkServer : IDisposable
     private readonly HttpListener listener = new();
     private readonly Dictionary<string, byte[]> files = new();
     public List<string> Ranges { get; } = new();
+    public bool IgnoresRange { get; init; }
     public string Url { get; }
 
     public ChunkServer()
@@ -118,7 +119,7 @@ internal sealed class ChunkServer : IDisposable
                 context.Response.Close();
                 continue;
             }
-            var start = range is { } r && r.StartsWith("bytes=") ? long.Parse(r[6..].TrimEnd('-')) : 0;
+            var start = !IgnoresRange && range is { } r && r.StartsWith("bytes=") ? long.Parse(r[6..].TrimEnd('-')) : 0;
             if (start > 0)
             {
                 context.Response.StatusCode = 206;

@@ -113,11 +113,14 @@ public class ExtractSubStage : ISubStage, IDisposable
         try
         {
             Console.WriteLine("Extract chunk " + chunk.LocalPath);
+            var errors = ErrorCount;
             await ExtractChunk(chunk);
-            // The state changes and the cache entry is written only after ExtractChunk has
-            // returned.
+            // The state changes only after ExtractChunk has returned. The cache entry is written
+            // only when no error was counted meanwhile and the job was not cancelled, so a chunk
+            // that failed or stopped midway is extracted again by a later run.
             chunk.State = ChunkStage.Convert;
-            ExtractionCache.AddEntry(chunk);
+            if (ErrorCount == errors && !job.CancelToken.IsCancellationRequested)
+                ExtractionCache.AddEntry(chunk);
         }
         finally
         {
@@ -153,7 +156,7 @@ public class ExtractSubStage : ISubStage, IDisposable
         {
             // A chunk that fails is deleted so the same file is not read again. The error is
             // logged and not rethrown.
-            ErrorCount++;
+            Interlocked.Increment(ref ErrorCount);
             ConsoleHelper.Error("Failed to extract " + chunk.LocalPath);
             Console.WriteLine(e);
 
@@ -246,7 +249,7 @@ public class ExtractSubStage : ISubStage, IDisposable
             // rejected and counted as errors.
             if (!IsWithinFolder(targetRoot, absoluteDestination))
             {
-                ErrorCount++;
+                Interlocked.Increment(ref ErrorCount);
                 ConsoleHelper.Error("Refusing to write outside the target folder: " + relativePath);
                 continue;
             }
@@ -306,7 +309,7 @@ public class ExtractSubStage : ISubStage, IDisposable
             }
             catch (Exception e)
             {
-                ErrorCount++;
+                Interlocked.Increment(ref ErrorCount);
                 ConsoleHelper.Error("Failed to copy file to the destination: " + absoluteDestination);
                 Console.WriteLine(e);
             }
