@@ -91,6 +91,21 @@ public class UninstallJobTests
         Assert.True(File.Exists(dir.Path("lib/prod/scenery/other/b.tmb")));
     }
 
+    [Theory]
+    [InlineData("")]
+    [InlineData(null)]
+    public void LegacyAfsUninstallWithoutAVersionNameKeepsTheSceneryFolder(string versionName)
+    {
+        using var dir = new TempDir();
+        var job = Job(dir, "afs", InstallType.Legacy, "afs2");
+        job.LegacyProductUninstallData.VersionFileName = versionName;
+        dir.Write("lib/prod/scenery/other/b.tmb");
+
+        Assert.True(Uninstall(job));
+
+        Assert.True(File.Exists(dir.Path("lib/prod/scenery/other/b.tmb")));
+    }
+
     [Fact]
     public void LegacyEspUninstallRemovesItsFilesAndRebuildsSceneryCfgAndObjectFlow()
     {
@@ -146,18 +161,21 @@ public class UninstallJobTests
         Assert.False(File.Exists(shortcut));
     }
 
-    [Fact]
-    public void CustomUninstallWithoutEntriesRemovesTheVersionFolderFiles()
+    [Theory]
+    [InlineData("prod-v1", false)]
+    [InlineData("gone", true)]
+    [InlineData(null, true)]
+    public void CustomUninstallWithoutEntriesRemovesTheVersionFolderFilesWhereThereIsOne(string versionName, bool versionFilesKept)
     {
         using var dir = new TempDir();
         var job = Job(dir, "xp", InstallType.Custom);
-        job.LegacyProductUninstallData.VersionFileName = "prod-v1";
+        job.LegacyProductUninstallData.VersionFileName = versionName;
         dir.Write("lib/prod/prod-v1/a/b.dat");
         dir.Write("lib/prod/shared.dat");
 
         Assert.True(Uninstall(job));
 
-        Assert.False(File.Exists(dir.Path("lib/prod/prod-v1/a/b.dat")));
+        Assert.Equal(versionFilesKept, File.Exists(dir.Path("lib/prod/prod-v1/a/b.dat")));
         Assert.True(File.Exists(dir.Path("lib/prod/shared.dat")));
     }
 

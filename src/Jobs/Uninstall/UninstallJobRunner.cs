@@ -385,11 +385,12 @@ public class UninstallJobRunner : IJobRunner
         }
 
         // With no usable entries, every file under InstallationPath\VersionFileName is removed
-        // instead. GetFiles throws if that folder is missing.
-        if (pathsToBeRemoved.Count == 0)
+        // instead, where that name is given and the folder exists.
+        var versionFolder = Path.Combine(Job.InstallationPath, Job.LegacyProductUninstallData.VersionFileName ?? "");
+        if (pathsToBeRemoved.Count == 0 && !string.IsNullOrWhiteSpace(Job.LegacyProductUninstallData.VersionFileName) && Directory.Exists(versionFolder))
         {
             // Fall back to uninstall whole product folder
-            pathsToBeRemoved = Directory.GetFiles(Path.Combine(Job.InstallationPath, Job.LegacyProductUninstallData.VersionFileName), "*.*", SearchOption.AllDirectories).ToList();
+            pathsToBeRemoved = Directory.GetFiles(versionFolder, "*.*", SearchOption.AllDirectories).ToList();
         }
 
 
@@ -569,8 +570,13 @@ public class UninstallJobRunner : IJobRunner
     {
         await Task.Run(() =>
         {
-            // If VersionFileName is null, Path.Combine throws inside the task. An empty name
-            // resolves to the scenery folder itself, which is still deleted.
+            // Without a version file name there is no product folder, so nothing is deleted; the
+            // scenery folder itself, which holds other products, is never removed.
+            if (string.IsNullOrWhiteSpace(Job.LegacyProductUninstallData.VersionFileName))
+            {
+                return;
+            }
+
             var scenery = Path.Combine(Job.InstallationPath, "scenery", Job.LegacyProductUninstallData.VersionFileName);
             if (IsInsideFolder(Job.InstallationPath, scenery) && Directory.Exists(scenery))
             {
