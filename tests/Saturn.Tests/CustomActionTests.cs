@@ -107,21 +107,25 @@ public class CustomActionTests
         Assert.False(File.Exists(dir.Path("cfg/exe.xml")));
     }
 
-    [Fact]
-    public void BuildingsInstallBacksUpOriginalsOnceThenCopiesKeyTextures()
+    [Theory]
+    [InlineData("original")]
+    [InlineData(null)]
+    public void BuildingsInstallBacksUpOriginalsOnceThenCopiesKeyTextures(string originalTexture)
     {
         using var dir = new TempDir();
         const string core = "target/TALMEVIK/Scripts/BuildingsHD/Core/";
         dir.Write(core + "Texture/k.dds", "key");
         dir.Write(core + "Scenery/Global/Scenery/s.bgl", "key scenery");
-        dir.Write("target/Texture/k.dds", "original");
+        if (originalTexture != null)
+            dir.Write("target/Texture/k.dds", originalTexture);
         dir.Write("target/Scenery/Global/Scenery/s.bgl", "original scenery");
         var job = new InstallJob { TargetPath = dir.Path("target"), InstallType = InstallType.Simulator };
 
         new BuildingsHDActions().OnInstall(job);
         new BuildingsHDActions().OnInstall(job);
 
-        Assert.Equal("original", File.ReadAllText(dir.Path("target/TALMEVIK/Scripts/BuildingsHD/Backup/Texture/k.dds")));
+        var textureBackup = dir.Path("target/TALMEVIK/Scripts/BuildingsHD/Backup/Texture/k.dds");
+        Assert.Equal(originalTexture, File.Exists(textureBackup) ? File.ReadAllText(textureBackup) : null);
         Assert.Equal("original scenery", File.ReadAllText(dir.Path("target/TALMEVIK/Scripts/BuildingsHD/Backup/Scenery/Global/Scenery/s.bgl")));
         Assert.Equal("key", File.ReadAllText(dir.Path("target/Texture/k.dds")));
         Assert.Equal("key scenery", File.ReadAllText(dir.Path("target/Scenery/Global/Scenery/s.bgl")));

@@ -28,9 +28,11 @@ internal class BuildingsHDActions : IInstallAction
         if (!Directory.Exists(checkForProductInstallPath))
             Directory.CreateDirectory(checkForProductInstallPath);
 
-        // Backups are taken only when the backup folder is empty, so reinstalls never overwrite
-        // the first, unmodified originals with product files.
-        if (Directory.GetFiles(checkForProductInstallPath).Length == 0)
+        // Backups are taken only while the texture backup folder is empty and the scenery backup
+        // folder is not there yet, so reinstalls never overwrite the first, unmodified originals
+        // with product files, even where the simulator had none of the key textures.
+        var backupProductInstall = Path.Combine([job.TargetPath, "TALMEVIK", "Scripts", "BuildingsHD", "Backup", "Scenery", "Global"]);
+        if (Directory.GetFiles(checkForProductInstallPath).Length == 0 && !Directory.Exists(backupProductInstall))
         {
             foreach (var bing in bingKeyTextureFiles)
             {
@@ -41,7 +43,6 @@ internal class BuildingsHDActions : IInstallAction
                     File.Copy(bingSrc, Path.Combine(checkForProductInstallPath, bingFilename), true);
             }
 
-            var backupProductInstall = Path.Combine([job.TargetPath, "TALMEVIK", "Scripts", "BuildingsHD", "Backup", "Scenery", "Global"]);
             var backupBingScenery = Path.Combine(backupProductInstall, "Scenery");
             var backupBingTexture = Path.Combine(backupProductInstall, "Texture");
             // Subfolders are created only together with a new Global folder; an existing Global
