@@ -49,9 +49,8 @@ namespace Saturn.Jobs.Shortcuts
         public void Execute()
         {
             string manifestPath = this.Job.TargetManifestPath;
-            // GetFileName takes the last segment, so a path ending in a separator yields an empty
-            // name and the link path equals ShortcutFolderPath.
-            var folderToCreateSymlinkTo = Path.GetFileName(manifestPath);
+            // A trailing separator is dropped first, so GetFileName takes the folder's own name.
+            var folderToCreateSymlinkTo = Path.GetFileName(Path.TrimEndingDirectorySeparator(manifestPath));
             var newShortcutPath = Path.Join(this.Job.ShortcutFolderPath, folderToCreateSymlinkTo);
 
             if (Directory.Exists(newShortcutPath))
@@ -79,9 +78,9 @@ namespace Saturn.Jobs.Shortcuts
                 SymLink.Create(newShortcutPath, manifestPath);
 
                 ConsoleHelper.Success("Symlink completed successfully.");
-                this.Complete?.Invoke(this, new ResponseMessage<CreateFolderShortcutResponseMessage>(new(JobErrors.NoError), true, this.Job.ID));
-                // Success is set after Complete fires, so handlers still see false.
+                // Success is set before Complete fires, so handlers see it.
                 this.Success = true;
+                this.Complete?.Invoke(this, new ResponseMessage<CreateFolderShortcutResponseMessage>(new(JobErrors.NoError), true, this.Job.ID));
             }
             catch (Exception ex)
             {
