@@ -223,14 +223,15 @@ public class AerosoftExeXmlActions : IInstallAction
     
        
         var localappdataPath = GetPath(Job.Simulator);
-        if (localappdataPath == null){
+        // A missing exe.xml holds no driver entry, so there is nothing to remove.
+        if (localappdataPath == null || !File.Exists(localappdataPath)){
 			Console.WriteLine($"aerosoft vdgs driver setup: Couldn't find the path to for the exe.xml file.");
             return;
         }
         
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         var doc = new XmlDocument();
-        // Unlike install, a missing or malformed exe.xml throws here instead of being handled.
+        // Unlike install, a malformed exe.xml throws here instead of being handled.
         doc.Load(localappdataPath);
         
         RemoveVdgs(doc);

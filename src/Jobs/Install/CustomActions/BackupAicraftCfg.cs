@@ -23,7 +23,9 @@ internal class BackupAicraftCfg : IInstallAction
         var aircraftCfgFiles = job.RequiredFiles.Where(q => q.RelativePath.Count(r => r.ToLower().Contains("aircraft.cfg")) > 0).ToList();
         foreach (var aircraftCfgFileGroup in aircraftCfgFiles)
         {
-            foreach (var aircraftCfgFile in aircraftCfgFileGroup.RelativePath)
+            // Only the group's aircraft.cfg paths are backed up, so other files of the group never
+            // take or overwrite a backup name.
+            foreach (var aircraftCfgFile in aircraftCfgFileGroup.RelativePath.Where(r => r.ToLower().Contains("aircraft.cfg")))
             {
                 // Extension is replaced, e.g. SimObjects\A\aircraft.cfg becomes
                 // SimObjects\A\aircraft.backup-talmevik, overwritten on each install.

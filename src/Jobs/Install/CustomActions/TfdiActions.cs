@@ -26,7 +26,7 @@ namespace Saturn.Jobs.Install.CustomActions
 
             // Register fonts
 
-            var p = new Process
+            using var p = new Process
             {
                 StartInfo = new ProcessStartInfo()
                 {
