@@ -148,7 +148,8 @@ namespace Saturn.Downloader
                             }
 
                             // OpenWrite does not truncate the file, so seeking to the end of the
-                            // existing bytes appends the new body after them.
+                            // existing bytes appends the new body after them; a whole body
+                            // (startRange 0) is written over them from the start.
                             output.Seek(startRange, SeekOrigin.Begin);
                             statsGenerator.SetState(DownloadState.Downloading);
                             await stream.CopyToAsync(

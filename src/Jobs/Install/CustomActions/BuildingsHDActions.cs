@@ -45,8 +45,8 @@ internal class BuildingsHDActions : IInstallAction
 
             var backupBingScenery = Path.Combine(backupProductInstall, "Scenery");
             var backupBingTexture = Path.Combine(backupProductInstall, "Texture");
-            // Subfolders are created only together with a new Global folder; an existing Global
-            // without them is left as is.
+            // Subfolders are created together with the Global folder, which the check above
+            // leaves missing here.
             if (!Directory.Exists(backupProductInstall))
             {
                 Directory.CreateDirectory(backupProductInstall);
