@@ -6,7 +6,6 @@ using Saturn.Downloader.Models;
 using Saturn.Interfaces;
 using Saturn.Utilities;
 using Saturn.Utilities.Pause;
-using DownloadState = Saturn.Downloader.Models.DownloadState;
 using Timer = System.Timers.Timer;
 
 namespace Saturn.Downloader
@@ -23,7 +22,7 @@ namespace Saturn.Downloader
         private readonly string path;
         private readonly string finalPath;
         private readonly StatisticsGenerator statsGenerator;
-        private readonly System.Timers.Timer statsUpdateTimer;
+        private readonly Timer statsUpdateTimer;
         private long remoteSize;
         private readonly IProgress<Statistics> comprehensiveProgress;
         private readonly CancellationToken cancelToken;
