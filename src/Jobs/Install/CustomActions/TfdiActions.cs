@@ -72,8 +72,8 @@ namespace Saturn.Jobs.Install.CustomActions
 
             try
             {
-                var _ = Directory.CreateDirectory(Path.GetDirectoryName(lnk));
-                _ = Directory.CreateDirectory(Path.GetDirectoryName(progScript));
+                Directory.CreateDirectory(Path.GetDirectoryName(lnk));
+                Directory.CreateDirectory(Path.GetDirectoryName(progScript));
                 File.WriteAllText(progScript, script);
             }
             catch (Exception e)
@@ -135,7 +135,7 @@ namespace Saturn.Jobs.Install.CustomActions
                         {
                             // A failure here is only logged; the FileStream open below then throws
                             // and ends the whole extraction.
-                            var _ = Directory.CreateDirectory(dir);
+                            Directory.CreateDirectory(dir);
                         }
                         catch (Exception e)
                         {
