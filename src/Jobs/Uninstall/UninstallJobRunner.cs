@@ -222,13 +222,13 @@ public class UninstallJobRunner : IJobRunner
         if (Job.PlatformSlug == "xp")
         {
             var basePath = Path.Join(Job.InstallationPath, "Custom Scenery");
-            List<string> SceneryFolders = new List<string>();
+            List<string> sceneryFolders = new List<string>();
             if (Directory.Exists(basePath))
             {
-                SceneryFolders = Directory.GetDirectories(basePath, "*", SearchOption.TopDirectoryOnly).ToList();
+                sceneryFolders = Directory.GetDirectories(basePath, "*", SearchOption.TopDirectoryOnly).ToList();
             }
 
-            foreach (var folder in SceneryFolders)
+            foreach (var folder in sceneryFolders)
             {
                 // This takes the folder name by splitting on the OS separator. It gives the same
                 // result as Path.GetFileName for the paths that GetDirectories returns.
@@ -363,18 +363,18 @@ public class UninstallJobRunner : IJobRunner
                 {
                     var target = Path.Join(Job.InstallationPath, path);
                     var pattern = Path.GetFileName(target);
-                    var directoryExecute = Path.GetDirectoryName(target);
-                    if (!Directory.Exists(directoryExecute))
+                    var targetDirectory = Path.GetDirectoryName(target);
+                    if (!Directory.Exists(targetDirectory))
                     {
                         continue;
                     }
 
-                    var filesAndDirectories = Directory.GetFiles(Path.GetDirectoryName(target), pattern).ToList();
+                    var matchingFiles = Directory.GetFiles(targetDirectory, pattern).ToList();
                     // Matches are turned back into paths relative to the install folder, so they
                     // are handled the same way as literal entries.
-                    filesAndDirectories = filesAndDirectories.Select(f => f.Replace(Job.InstallationPath, "")).ToList();
+                    matchingFiles = matchingFiles.Select(f => f.Replace(Job.InstallationPath, "")).ToList();
 
-                    pathsToBeRemoved.AddRange(filesAndDirectories);
+                    pathsToBeRemoved.AddRange(matchingFiles);
                     continue;
                 }
 
@@ -679,15 +679,15 @@ public class UninstallJobRunner : IJobRunner
                 {
                     var target = Path.Join(Job.Simulator.Path, path);
                     var pattern = Path.GetFileName(target);
-                    var directoryExecute = Path.GetDirectoryName(target);
-                    if (!Directory.Exists(directoryExecute))
+                    var targetDirectory = Path.GetDirectoryName(target);
+                    if (!Directory.Exists(targetDirectory))
                     {
                         continue;
                     }
-                    var filesAndDirectories = Directory.GetFiles(directoryExecute, pattern).ToList();
-                    filesAndDirectories = filesAndDirectories.Select(f => f.Replace(Job.Simulator.Path, "")).ToList();
+                    var matchingFiles = Directory.GetFiles(targetDirectory, pattern).ToList();
+                    matchingFiles = matchingFiles.Select(f => f.Replace(Job.Simulator.Path, "")).ToList();
 
-                    pathsToUninstall.AddRange(filesAndDirectories);
+                    pathsToUninstall.AddRange(matchingFiles);
                     continue;
                 }
 
