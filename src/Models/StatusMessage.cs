@@ -31,10 +31,7 @@ namespace Saturn.Models
         Cancelled,
         Complete
     }
-}
 
-namespace Saturn.Models
-{
     public class StatusMessage
     {
         public Status Status { get; set; }
